@@ -206,11 +206,8 @@ namespace Updater2_SP
                 DSASignatureFormatter DSAFormatter = new DSASignatureFormatter(dsa);
                 DSAFormatter.SetHashAlgorithm("SHA1");
 
-                //使用本機的公鑰檔
-                StreamReader sr = new StreamReader(new FileStream(In.PublickeyLocalPath, FileMode.Open), Encoding.ASCII);
-                String pubkeStr = sr.ReadToEnd();
-                sr.Close();
-                dsa.FromXmlString(pubkeStr);
+                //使用程式內嵌的公鑰，不信任資料夾中可被他人替換的公鑰檔
+                dsa.FromXmlString(liveupdater_agent.Properties.Resources.pubke);
 
                 string localsignstr = cypher;
                 byte[] singbyte = Convert.FromBase64String(localsignstr);

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Threading;
 using System.Xml;
 using Updater2_SP;
@@ -48,7 +49,7 @@ namespace Updater2_SP.Tests
             Directory.Delete(package, true);
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -57,7 +58,7 @@ namespace Updater2_SP.Tests
             return free;
         }
 
-        private static Process Mono(string exe, string arguments, int? proxyPort)
+        private static Process Mono(string exe, string arguments, int? proxyPort, string registry = "stubs/registry")
         {
             ProcessStartInfo info = new ProcessStartInfo("mono", Path.Combine(Root, exe) + " " + arguments);
             info.UseShellExecute = false;
@@ -67,7 +68,7 @@ namespace Updater2_SP.Tests
             if (proxyPort != null)
             {
                 info.EnvironmentVariables["MONO_IOMAP"] = "all";
-                info.EnvironmentVariables["MONO_REGISTRY_PATH"] = "stubs/registry";
+                info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
                 info.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:" + proxyPort;
             }
             return Process.Start(info);
@@ -86,9 +87,9 @@ namespace Updater2_SP.Tests
             return Eventually(() => ServerLines().Contains(line));
         }
 
-        private static void RunUpdater(int proxyPort)
+        private static void RunUpdater(int proxyPort, string registry = "stubs/registry")
         {
-            Process updater = Mono("src/Updater2_SP/bin/Debug/net48/Updater2_SP.exe", String.Empty, proxyPort);
+            Process updater = Mono("src/Updater2_SP/bin/Debug/net48/Updater2_SP.exe", String.Empty, proxyPort, registry);
             string errors = updater.StandardError.ReadToEnd();
             Assert.True(updater.WaitForExit(60000));
             Assert.Equal(String.Empty, errors);
@@ -134,6 +135,17 @@ namespace Updater2_SP.Tests
 
             Assert.True(ServerSaid("/ALU2/fpex_sp.xml ALURC 1"));
             Assert.True(File.Exists(TmpFolder + "/marker"));
+        }
+
+        [Fact]
+        public void KeyFileLeftInTheDataFolderIsNotTrusted()
+        {
+            Directory.CreateDirectory(DataFolder);
+            File.WriteAllText(DataFolder + "/pubke.xml", new DSACryptoServiceProvider().ToXmlString(false));
+
+            RunUpdater(port);
+
+            Assert.True(Appears(TmpFolder + "/SP_Setup.log"));
         }
 
         [Fact]
