@@ -438,7 +438,7 @@ namespace Updater2_SP
             {
                 version = string.Empty;
             }
-            return version.Trim();
+            return (version ?? string.Empty).Trim();
         }
 
         public static string SplitFileCmd(string sFullCmd, out string sCmd)

@@ -149,6 +149,20 @@ namespace Updater2_SP.Tests
         }
 
         [Fact]
+        public void UninstallKeyWithoutVersionStillUpdates()
+        {
+            string registry = Path.Combine(package, "registry");
+            string metadata = Path.Combine(registry, "LocalMachine/software/oem/metadata");
+            Directory.CreateDirectory(metadata);
+            File.Copy(Path.Combine(Root, "stubs/registry/LocalMachine/software/oem/metadata/values.xml"), Path.Combine(metadata, "values.xml"));
+            Directory.CreateDirectory(Path.Combine(registry, "LocalMachine/software/microsoft/windows/currentversion/uninstall/{ee26e302-876a-48d9-9058-3129e5b99999}"));
+
+            RunUpdater(port, registry);
+
+            Assert.True(Appears(TmpFolder + "/SP_Setup.log"));
+        }
+
+        [Fact]
         public void PackageChangedAfterSigningIsRejected()
         {
             File.AppendAllText(Path.Combine(package, "readme.txt"), "changed");
