@@ -520,34 +520,22 @@ namespace Updater2_SP
             string[] v1Version = v1.Split('.');
             string[] v2Version = v2.Split('.');
 
-            long v1Compare = 0;
-            long v2Compare = 0;
-
             if (v1Version.Length != v2Version.Length)
             {
                 return false;
             }
 
-            switch (v1Version.Length)
+            //compare component by component: each one outweighs all that follow it, whatever its size
+            for (int i = 0; i < v1Version.Length; i++)
             {
-                case 4:
-                    v1Compare = Convert.ToInt64(v1Version[0]) * 1000 * 1000 * 1000 + Convert.ToInt64(v1Version[1]) * 100 * 100 * 100 + Convert.ToInt64(v1Version[2]) * 10 * 10 + Convert.ToInt64(v1Version[3]);
-                    v2Compare = Convert.ToInt64(v2Version[0]) * 1000 * 1000 * 1000 + Convert.ToInt64(v2Version[1]) * 100 * 100 * 100 + Convert.ToInt64(v2Version[2]) * 10 * 10 + Convert.ToInt64(v2Version[3]);
-                    break;
-                case 3:
-                    v1Compare = Convert.ToInt64(v1Version[0]) * 100 * 100 * 100 + Convert.ToInt64(v1Version[1]) * 10 * 10 + Convert.ToInt64(v1Version[2]);
-                    v2Compare = Convert.ToInt64(v2Version[0]) * 100 * 100 * 100 + Convert.ToInt64(v2Version[1]) * 10 * 10 + Convert.ToInt64(v2Version[2]);
-                    break;
-                case 2:
-                    v1Compare = Convert.ToInt64(v1Version[0]) * 10 * 10 + Convert.ToInt64(v1Version[1]);
-                    v2Compare = Convert.ToInt64(v2Version[0]) * 10 * 10 + Convert.ToInt64(v2Version[1]);
-                    break;
-                case 1:
-                    v1Compare = Convert.ToInt64(v1Version[0]);
-                    v2Compare = Convert.ToInt64(v2Version[0]);
-                    break;
+                long v1Compare = Convert.ToInt64(v1Version[i]);
+                long v2Compare = Convert.ToInt64(v2Version[i]);
+                if (v1Compare != v2Compare)
+                {
+                    return v1Compare > v2Compare;
+                }
             }
-            return v1Compare > v2Compare;
+            return false;
         }
     }
 }
