@@ -178,6 +178,10 @@ namespace Updater2_SP
                 {
                     HttpWResponse.Close();
                 }
+                if (excp.Response != null)
+                {
+                    excp.Response.Close();
+                }
                 _szErrMsg = excp.Message.ToString() + "\r\n";
                 _szErrMsg += "Status = " + excp.Status.ToString();
                 return szXmlStr;
@@ -193,6 +197,8 @@ namespace Updater2_SP
                         int not_zip_totalbytes = (int)HttpWResponse.ContentLength;
                         if (not_zip_totalbytes == 0)            //get the content of XML string 
                         {
+                            HttpWResponse.Close();
+                            HttpWResponse = null;
                             return szXmlStr;
                         }
 
@@ -232,6 +238,8 @@ namespace Updater2_SP
                             catch (Exception excp)
                             {
                                 _szErrMsg = excp.Message.ToString() + "\r\n";
+                                HttpWResponse.Close();
+                                HttpWResponse = null;
                                 return szXmlStr;
                             }
                         }
@@ -380,6 +388,10 @@ namespace Updater2_SP
                 {
                     HttpWResponse.Close();
                 }
+                if (excp.Response != null)
+                {
+                    excp.Response.Close();
+                }
                 _szErrMsg = excp.Message.ToString() + "\r\n";
                 _szErrMsg += "Status = " + excp.Status.ToString();
                 return -1;
@@ -395,6 +407,8 @@ namespace Updater2_SP
                         int not_zip_totalbytes = (int)HttpWResponse.ContentLength;
                         if (not_zip_totalbytes == 0)            //get the content of XML string 
                         {
+                            HttpWResponse.Close();
+                            HttpWResponse = null;
                             return -1;
                         }
 
@@ -427,6 +441,8 @@ namespace Updater2_SP
                             {
                                 _szErrMsg = excp.Message.ToString() + "\r\n";
 
+                                HttpWResponse.Close();
+                                HttpWResponse = null;
                                 return -1;
                             }
                         }
@@ -440,6 +456,8 @@ namespace Updater2_SP
                             _szReSeq = HttpWResponse.Headers["RSEQ"].ToString();
                         }
 
+                        HttpWResponse.Close();
+                        HttpWResponse = null;
                         return -1;
                     }
                 }
