@@ -207,9 +207,10 @@ namespace Updater2_SP
 
                         Stream httpResponseStream = HttpWResponse.GetResponseStream();
 
-                        byte[] not_zip_myResponseBufferBytes = new byte[not_zip_totalbytes + buffer_size];
-
-                        ReadAllBytesFromStream(httpResponseStream, not_zip_myResponseBufferBytes);  //copy the HttpWebResponse stream to not_gzip Bytes 
+                        MemoryStream not_zip_myResponseStream = new MemoryStream();
+                        httpResponseStream.CopyTo(not_zip_myResponseStream);                       //copy the HttpWebResponse stream to not_gzip Bytes, also without Content-Length
+                        byte[] not_zip_myResponseBufferBytes = not_zip_myResponseStream.ToArray();
+                        not_zip_totalbytes = not_zip_myResponseBufferBytes.Length;
                         
                         // Content-encoding is gzip?
                         if (HttpWResponse.ContentEncoding.ToLower(Common.stCultureInfo_enUS) == "gzip")
@@ -220,19 +221,19 @@ namespace Updater2_SP
                                 GZipStream gzip_xml = new GZipStream(compressed_xml_stream, CompressionMode.Decompress);
                                 UInt32 zip_totalbytes = (UInt32)not_zip_myResponseBufferBytes[not_zip_totalbytes - 4] + (UInt32)not_zip_myResponseBufferBytes[not_zip_totalbytes - 3] * 256 + (UInt32)not_zip_myResponseBufferBytes[not_zip_totalbytes - 2] * 65536 + (UInt32)not_zip_myResponseBufferBytes[not_zip_totalbytes - 1] * 16777216;
                                 byte[] zip_myResponseBufferBytes = new byte[zip_totalbytes + buffer_size];
-                                ReadAllBytesFromStream(gzip_xml, zip_myResponseBufferBytes);        //copy the gzip xml
+                                int zip_read_bytes = ReadAllBytesFromStream(gzip_xml, zip_myResponseBufferBytes);        //copy the gzip xml
                                 gzip_xml.Close();
 
                                 if ((zip_myResponseBufferBytes[0] == 239) && (zip_myResponseBufferBytes[1] == 187))
                                 {
                                     // Remove BOM prefix ( BOM(0xEF 0xBB 0xBF) ) 
                                     //                          |239|187| 191(not exist)
-                                    int len = zip_myResponseBufferBytes.Length - 3;
+                                    int len = zip_read_bytes - 3;
                                     szXmlStr = asciiEncoding.GetString(zip_myResponseBufferBytes, 3, len);
                                 }
                                 else
                                 {
-                                    szXmlStr = asciiEncoding.GetString(zip_myResponseBufferBytes);
+                                    szXmlStr = asciiEncoding.GetString(zip_myResponseBufferBytes, 0, zip_read_bytes);
                                 }
                             }
                             catch (Exception excp)
@@ -414,9 +415,10 @@ namespace Updater2_SP
 
                         Stream httpResponseStream = HttpWResponse.GetResponseStream();
 
-                        byte[] not_zip_myResponseBufferBytes = new byte[not_zip_totalbytes + buffer_size];
-
-                        int total_read_bytes = ReadAllBytesFromStream(httpResponseStream, not_zip_myResponseBufferBytes);  //copy the HttpWebResponse stream to not_gzip Bytes 
+                        MemoryStream not_zip_myResponseStream = new MemoryStream();
+                        httpResponseStream.CopyTo(not_zip_myResponseStream);                       //copy the HttpWebResponse stream to not_gzip Bytes, also without Content-Length
+                        byte[] not_zip_myResponseBufferBytes = not_zip_myResponseStream.ToArray();
+                        not_zip_totalbytes = not_zip_myResponseBufferBytes.Length;
                         
                         // Content-encoding is gzip?
                         if (HttpWResponse.ContentEncoding.ToLower(Common.stCultureInfo_enUS) == "gzip")
@@ -428,14 +430,14 @@ namespace Updater2_SP
                                 UInt32 zip_totalbytes = (UInt32)not_zip_myResponseBufferBytes[not_zip_totalbytes - 4] + (UInt32)not_zip_myResponseBufferBytes[not_zip_totalbytes - 3] * 256 + (UInt32)not_zip_myResponseBufferBytes[not_zip_totalbytes - 2] * 65536 + (UInt32)not_zip_myResponseBufferBytes[not_zip_totalbytes - 1] * 16777216;
                                 byte[] zip_myResponseBufferBytes = new byte[zip_totalbytes + buffer_size];
                                 
-                                total_read_bytes = ReadAllBytesFromStream(gzip_xml, zip_myResponseBufferBytes);        //copy the gzip xml
+                                int total_read_bytes = ReadAllBytesFromStream(gzip_xml, zip_myResponseBufferBytes);        //copy the gzip xml
                                 gzip_xml.Close();
 
                                 // Write file
-                                FileStream fsDes = new FileStream(package_path, FileMode.Create, FileAccess.Write);
-
-                                fsDes.Write(zip_myResponseBufferBytes, 0, total_read_bytes);
-                                fsDes.Close();
+                                using (FileStream fsDes = new FileStream(package_path, FileMode.Create, FileAccess.Write))
+                                {
+                                    fsDes.Write(zip_myResponseBufferBytes, 0, total_read_bytes);
+                                }
                             }
                             catch (Exception excp)
                             {
@@ -445,6 +447,11 @@ namespace Updater2_SP
                                 HttpWResponse = null;
                                 return -1;
                             }
+                        }
+                        else
+                        {
+                            // Otherwise, just write http message body directly
+                            File.WriteAllBytes(package_path, not_zip_myResponseBufferBytes);
                         }
                     }
                     else
