@@ -43,20 +43,20 @@ namespace Updater2_SP
 
         public static String ConvertBytes(UInt64 _lBytes)
         {
-            UInt64 dbytes = 0 ;
+            double dbytes = 0 ;
             if (_lBytes >= 1024 * 1024 * 1024)
             {
-                dbytes = _lBytes / 1024  / 1024  / 1024 ;
+                dbytes = _lBytes / 1024.0  / 1024.0  / 1024.0 ;
                 return dbytes.ToString("#0.00") + " GB";
             }
             else if (_lBytes >= 1024 * 1024 )
             {
-                dbytes = _lBytes / 1024 / 1024 ;
+                dbytes = _lBytes / 1024.0 / 1024.0 ;
                 return dbytes.ToString("#0.00") + " MB";
             }
             else if (_lBytes >= 1024 )
             {
-                dbytes = _lBytes / 1024 ;
+                dbytes = _lBytes / 1024.0 ;
                 return dbytes.ToString("#0.00") + " KB";
             }
             else
@@ -258,14 +258,16 @@ namespace Updater2_SP
                 WebRequest webRequest = WebRequest.Create("http://www.vendor.example/public/home.jsp");
                 webRequest.Credentials = CredentialCache.DefaultCredentials;  
                 webRequest.Timeout = 6000;
-                WebResponse webResponse = webRequest.GetResponse();
-                if (((HttpWebResponse)webResponse).StatusDescription == "OK")
+                using (WebResponse webResponse = webRequest.GetResponse())
                 {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    if (((HttpWebResponse)webResponse).StatusDescription == "OK")
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception )
@@ -493,16 +495,18 @@ namespace Updater2_SP
                 WebRequest webRequest = WebRequest.Create(sURL);
                 webRequest.Timeout = 10000;
                 webRequest.Credentials = CredentialCache.DefaultCredentials;
-                WebResponse webResponse = webRequest.GetResponse();
-                if (((HttpWebResponse)webResponse).StatusDescription == "OK")
+                using (WebResponse webResponse = webRequest.GetResponse())
                 {
-                    ts = DateTime.Now.Subtract(dtBegin);
-                    dResponseTime = ts.TotalSeconds;
+                    if (((HttpWebResponse)webResponse).StatusDescription == "OK")
+                    {
+                        ts = DateTime.Now.Subtract(dtBegin);
+                        dResponseTime = ts.TotalSeconds;
 
-                }
-                else
-                {
-                    dResponseTime = 9999.0 ;
+                    }
+                    else
+                    {
+                        dResponseTime = 9999.0 ;
+                    }
                 }
 
             }
