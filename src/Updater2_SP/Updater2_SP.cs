@@ -187,14 +187,15 @@ namespace Updater2_SP
                     }
 
                     //取得個別檔案的雜湊碼，加到hashcode清單中
-                    Stream ifs = new FileStream(paths[i], FileMode.Open, FileAccess.Read);
-                    ifs.Position = 0;
-                    byte[] hash = sha1.ComputeHash(ifs);
-                    for (long lo = 0; lo < hash.LongLength; lo++)
+                    using (Stream ifs = new FileStream(paths[i], FileMode.Open, FileAccess.Read))
                     {
-                        hashcode.Add(hash[lo]);
+                        ifs.Position = 0;
+                        byte[] hash = sha1.ComputeHash(ifs);
+                        for (long lo = 0; lo < hash.LongLength; lo++)
+                        {
+                            hashcode.Add(hash[lo]);
+                        }
                     }
-                    ifs.Close();
                 }
 
                 byte[] totalhash = (byte[])hashcode.ToArray(typeof(byte));
