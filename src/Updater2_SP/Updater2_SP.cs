@@ -70,6 +70,8 @@ namespace Updater2_SP
 
             if (result != 0)
             {
+                //下載失敗時刪除描述檔，下次執行才會重新下載更新檔
+                File.Delete(In.FPExXMLPath);
                 return;
             }
 
@@ -88,6 +90,7 @@ namespace Updater2_SP
             }
             catch (ApplicationException)
             {
+                File.Delete(In.FPExXMLPath);
                 return;
             }
 

@@ -11,16 +11,16 @@ using Xunit;
 
 namespace Updater2_SP.Tests
 {
-    //Calls AlririoHTTP's two requests through a listener that the program reaches as its proxy, as it reaches the update server
+    //Calls AlririoHTTP's two requests, or runs Updater2_SP.exe, through a listener that the program reaches as its proxy, as it reaches the update server
     public class AlririoHTTPTests : IDisposable
     {
         private const string Xml = "<FixpackExtension><Superprogram><VERSION>3</VERSION></Superprogram></FixpackExtension>";
         private readonly HttpListener listener = new HttpListener();
         private readonly string package = Path.GetTempFileName();
+        private readonly int port = UpdateRunTests.FreePort();
 
         public AlririoHTTPTests()
         {
-            int port = UpdateRunTests.FreePort();
             listener.Prefixes.Add("http://*:" + port + "/");
             listener.Start();
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
@@ -110,6 +110,21 @@ namespace Updater2_SP.Tests
 
             Answer("0", Xml, false, false);
             Assert.Equal(Xml, Description());
+        }
+
+        [Fact]
+        public void FailedPackageDownloadIsTriedAgainNextRun()
+        {
+            if (Directory.Exists(UpdateRunTests.DataFolder))
+            {
+                Directory.Delete(UpdateRunTests.DataFolder, true);
+            }
+            Answer("0", Xml, true, false);
+            Answer("503", String.Empty, false, false);
+
+            UpdateRunTests.RunUpdater(port);
+
+            Assert.False(File.Exists(UpdateRunTests.FpexPath));
         }
     }
 }

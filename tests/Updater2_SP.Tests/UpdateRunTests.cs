@@ -16,9 +16,9 @@ namespace Updater2_SP.Tests
     public class UpdateRunTests : IDisposable
     {
         private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
-        private const string DataFolder = "/usr/share/Gateway/updater2";
+        internal const string DataFolder = "/usr/share/Gateway/updater2";
         private static readonly string TmpFolder = DataFolder + "/Download/tmp";
-        private static readonly string FpexPath = DataFolder + "/Download/fpex_sp.xml";
+        internal static readonly string FpexPath = DataFolder + "/Download/fpex_sp.xml";
 
         private readonly string package = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly List<string> serverLines = new List<string>();
@@ -87,7 +87,7 @@ namespace Updater2_SP.Tests
             return Eventually(() => ServerLines().Contains(line));
         }
 
-        private static void RunUpdater(int proxyPort, string registry = "stubs/registry")
+        internal static void RunUpdater(int proxyPort, string registry = "stubs/registry")
         {
             Process updater = Mono("src/Updater2_SP/bin/Debug/net48/Updater2_SP.exe", String.Empty, proxyPort, registry);
             string errors = updater.StandardError.ReadToEnd();
