@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -18,12 +19,14 @@ namespace Updater2_SP.Tests
         private readonly HttpListener listener = new HttpListener();
         private readonly string package = Path.GetTempFileName();
         private readonly int port = UpdateRunTests.FreePort();
+        private readonly Queue<Action<HttpListenerResponse>> answers = new Queue<Action<HttpListenerResponse>>();
 
         public AlririoHTTPTests()
         {
             listener.Prefixes.Add("http://*:" + port + "/");
             listener.Start();
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
+            new Thread(Serve) { IsBackground = true }.Start();
         }
 
         public void Dispose()
@@ -32,23 +35,40 @@ namespace Updater2_SP.Tests
             File.Delete(package);
         }
 
-        //answers the next request with the ALURC and the body, gzip-encoded or not, chunked (no Content-Length) or not
-        private void Answer(string alurc, string body, bool gzip, bool chunked)
+        //answers the requests in turn, each with the next queued answer, until the listener closes
+        private void Serve()
         {
-            ThreadPool.QueueUserWorkItem(state =>
+            try
             {
-                try
+                while (true)
                 {
                     HttpListenerResponse response = listener.GetContext().Response;
-                    MemoryStream bytes = new MemoryStream();
-                    using (Stream writer = gzip ? new GZipStream(bytes, CompressionMode.Compress, true) : (Stream)new MemoryStream())
+                    lock (answers)
                     {
-                        byte[] text = Encoding.UTF8.GetBytes(body);
-                        (gzip ? writer : bytes).Write(text, 0, text.Length);
+                        answers.Dequeue()(response);
                     }
+                }
+            }
+            catch (Exception) { }
+        }
+
+        //queues the answer to the next request: the ALURC and the body, gzip-encoded or not, chunked (no Content-Length) or not
+        private void Answer(string alurc, string body, bool gzip, bool chunked)
+        {
+            lock (answers)
+            {
+                answers.Enqueue(response =>
+                {
+                    byte[] bytes = Encoding.UTF8.GetBytes(body);
                     response.AddHeader("ALURC", alurc);
                     if (gzip)
                     {
+                        MemoryStream compressed = new MemoryStream();
+                        using (GZipStream zip = new GZipStream(compressed, CompressionMode.Compress, true))
+                        {
+                            zip.Write(bytes, 0, bytes.Length);
+                        }
+                        bytes = compressed.ToArray();
                         response.AddHeader("Content-Encoding", "gzip");
                     }
                     response.SendChunked = chunked;
@@ -56,11 +76,10 @@ namespace Updater2_SP.Tests
                     {
                         response.ContentLength64 = bytes.Length;
                     }
-                    response.OutputStream.Write(bytes.ToArray(), 0, (int)bytes.Length);
+                    response.OutputStream.Write(bytes, 0, bytes.Length);
                     response.Close();
-                }
-                catch (Exception) { }
-            });
+                });
+            }
         }
 
         private static string Description()
