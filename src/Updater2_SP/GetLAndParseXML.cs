@@ -8,13 +8,12 @@ namespace Updater2_SP
     {
         public int CheckForUpdate(string URL, localinfo In, Config oConfig)
         {
-            int Return_Value;
             string Return_ResponseCode = string.Empty;
             string Return_Context = string.Empty;
             string xmlstring = String.Empty;
             String newXMLString = string.Empty;
             String TempHash = String.Empty;
-            int httpRetryCount = 0;
+            int httpReturnCode = 0;
 
 
 
@@ -25,8 +24,8 @@ namespace Updater2_SP
             }
             else
             {
-                byte[] fpexHashCode = Common.GetStringSHA1HashCode("");
-                foreach (byte b in fpexHashCode)
+                byte[] emptyHashCode = Common.GetStringSHA1HashCode("");
+                foreach (byte b in emptyHashCode)
                     TempHash += String.Format("{0:X2}", b);
             }
 
@@ -37,10 +36,10 @@ namespace Updater2_SP
                 return -3;
             }
 
-            xmlstring = AlririoHTTP.GetPlatformInfo(URL, UserAgentV2, AlririoV2, oConfig.sSerialNo, "1", In.FPExXMLPath, oConfig.FUBDLRString, out Return_ResponseCode, out Return_Context, out httpRetryCount);
+            xmlstring = AlririoHTTP.GetPlatformInfo(URL, UserAgentV2, AlririoV2, oConfig.sSerialNo, "1", In.FPExXMLPath, oConfig.FUBDLRString, out Return_ResponseCode, out Return_Context, out httpReturnCode);
 
 
-            if (httpRetryCount != 200)
+            if (httpReturnCode != 200)
             {
                 //網路有問題，連不到檔案，請使用者再檢查網路
                 return -2;
@@ -73,10 +72,9 @@ namespace Updater2_SP
             else
             {
                 StreamWriter sw = File.CreateText(In.FPExXMLPath);
-                String oldxmlstring = xmlstring;
                 char[] charTrim = new char[1];
-                charTrim[0] = (char)00;
-                newXMLString = oldxmlstring.Trim(charTrim);
+                charTrim[0] = '\0';
+                newXMLString = xmlstring.Trim(charTrim);
                 sw.Write(newXMLString);
                 sw.Close();
 
@@ -96,11 +94,11 @@ namespace Updater2_SP
                 //若伺服器的版本比較高，代表需要更新
                 if (In.LocalFPVersion < serverfpversion)
                 {
-                    return Return_Value = 1;   //代表原始XML跟fpex XML不一樣需要下更新
+                    return 1;   //代表原始XML跟fpex XML不一樣需要下更新
                 }
                 else
                 {
-                    return Return_Value = 0;
+                    return 0;
                 }
             }
         }
@@ -112,7 +110,7 @@ namespace Updater2_SP
             string Return_ResponseCode = string.Empty;
             string Return_Context = string.Empty;
             string TempHash = String.Empty;
-            int httpRetryCount = 0;
+            int httpReturnCode = 0;
 
             //利用updater2_sp.zip得到HashCode
             if (File.Exists(In.PackagePath))
@@ -121,8 +119,8 @@ namespace Updater2_SP
             }
             else
             {
-                byte[] fpexHashCode = Common.GetStringSHA1HashCode("");
-                foreach (byte b in fpexHashCode)
+                byte[] emptyHashCode = Common.GetStringSHA1HashCode("");
+                foreach (byte b in emptyHashCode)
                     orgSHA1 += String.Format("{0:X2}", b);
             }
 
@@ -132,9 +130,9 @@ namespace Updater2_SP
             {
                 return -3;
             }
-            AlririoHTTP.GetPlatformInfoV2(URL, UserAgentV2, AlririoV2, oConfig.sSerialNo, "1", In.PackagePath, oConfig.FUBDLRString, out Return_ResponseCode, out Return_Context, out httpRetryCount);
+            AlririoHTTP.GetPlatformInfoV2(URL, UserAgentV2, AlririoV2, oConfig.sSerialNo, "1", In.PackagePath, oConfig.FUBDLRString, out Return_ResponseCode, out Return_Context, out httpReturnCode);
 
-            if (httpRetryCount != 200)
+            if (httpReturnCode != 200)
             {
                 //網路有問題，連不到檔案，請使用者再檢查網路
                 return -2;
