@@ -177,23 +177,22 @@ namespace Updater2_SP
         {
             try
             {
-                string[] paths = includedFiles;
-                Array.Sort(paths);
-                RIPEMD160 sha1 = RIPEMD160.Create();
+                Array.Sort(includedFiles);
+                RIPEMD160 ripemd160 = RIPEMD160.Create();
                 ArrayList hashcode = new ArrayList();
-                for (int i = 0; i < paths.Length; i++)
+                for (int i = 0; i < includedFiles.Length; i++)
                 {
                     //fpex.xml本身不作為驗證的一部份
-                    if (Path.GetFileName(paths[i]).Equals("fpex.xml"))
+                    if (Path.GetFileName(includedFiles[i]).Equals("fpex.xml"))
                     {
                         continue;
                     }
 
                     //取得個別檔案的雜湊碼，加到hashcode清單中
-                    using (Stream ifs = new FileStream(paths[i], FileMode.Open, FileAccess.Read))
+                    using (Stream ifs = new FileStream(includedFiles[i], FileMode.Open, FileAccess.Read))
                     {
                         ifs.Position = 0;
-                        byte[] hash = sha1.ComputeHash(ifs);
+                        byte[] hash = ripemd160.ComputeHash(ifs);
                         for (long lo = 0; lo < hash.LongLength; lo++)
                         {
                             hashcode.Add(hash[lo]);
@@ -202,8 +201,8 @@ namespace Updater2_SP
                 }
 
                 byte[] totalhash = (byte[])hashcode.ToArray(typeof(byte));
-                SHA1 sha11 = SHA1.Create();
-                byte[] totallhash = sha11.ComputeHash(totalhash);
+                SHA1 sha1 = SHA1.Create();
+                byte[] totalsha1 = sha1.ComputeHash(totalhash);
 
                 int keySize = 1024;
                 DSACryptoServiceProvider dsa = new DSACryptoServiceProvider(keySize);
@@ -213,10 +212,9 @@ namespace Updater2_SP
                 //使用程式內嵌的公鑰，不信任資料夾中可被他人替換的公鑰檔
                 dsa.FromXmlString(liveupdater_agent.Properties.Resources.pubke);
 
-                string localsignstr = cypher;
-                byte[] singbyte = Convert.FromBase64String(localsignstr);
-                Array.Reverse(singbyte);                
-                return dsa.VerifySignature(totallhash, singbyte);
+                byte[] signbyte = Convert.FromBase64String(cypher);
+                Array.Reverse(signbyte);                
+                return dsa.VerifySignature(totalsha1, signbyte);
             }
             catch (Exception)  { }
             return false;
@@ -234,8 +232,6 @@ namespace Updater2_SP
             Launchprocessor.UseShellExecute = false;
             Launchprocessor.CreateNoWindow = true;
 
-            Process processx = new Process();
-            processx.StartInfo = Launchprocessor;
             Process.Start(Launchprocessor);            
         }
     }
@@ -418,21 +414,20 @@ namespace Updater2_SP
                 try
                 {
                     ManagementClass mc = new ManagementClass("Win32_ComputerSystemProduct");
-                    ManagementObjectCollection moc4 = mc.GetInstances();
+                    ManagementObjectCollection moc = mc.GetInstances();
 
-                    ManagementObjectCollection.ManagementObjectEnumerator mocEnumeror4 = moc4.GetEnumerator();
+                    ManagementObjectCollection.ManagementObjectEnumerator mocEnumerator = moc.GetEnumerator();
                     string BIOSVender = "";
 
-                    while (mocEnumeror4.MoveNext())
+                    while (mocEnumerator.MoveNext())
                     {
-                        ManagementBaseObject InstanceObj = mocEnumeror4.Current;
+                        ManagementBaseObject InstanceObj = mocEnumerator.Current;
                         BIOSVender = InstanceObj.GetPropertyValue("Vendor").ToString();
 
                     }
                     if (!BIOSVender.Equals(""))
                     {
-                        int iPos = -1;
-                        iPos = BIOSVender.ToLower().IndexOf("packard");
+                        int iPos = BIOSVender.ToLower().IndexOf("packard");
                         if (BIOSVender.ToLower().Contains("alririo"))
                         {
                             brand.Brand = BrandEnum.Alririo;
