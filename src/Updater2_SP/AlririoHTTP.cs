@@ -33,7 +33,7 @@ namespace Updater2_SP
 
             Random rand = new Random();
 
-            int iLimit = Convert.ToInt32(0x0000FFFF);
+            int iLimit = 0x0000FFFF;
             
             string sHandCodeLow = string.Format("{0:X4}", rand.Next(iLimit));
             string sHandCodeHigh = string.Format("{0:X4}", rand.Next(iLimit));
@@ -49,8 +49,7 @@ namespace Updater2_SP
                 sHashCode += string.Format("{0:X2}", bHashCode[i]);
             }
 
-            string sUserAgent = string.Empty;
-            sUserAgent = _szCurrentVersion + "_1" + sHandCode + sHashCode ;
+            string sUserAgent = _szCurrentVersion + "_1" + sHandCode + sHashCode ;
 
             return sUserAgent;
         }
@@ -65,7 +64,7 @@ namespace Updater2_SP
 
             Random rand = new Random();
 
-            int iLimit = Convert.ToInt32(0x0000FFFF);
+            int iLimit = 0x0000FFFF;
 
             string sRandomCodeHigh = string.Format("{0:X4}", rand.Next(iLimit));
             string sRandomCodeLow = string.Format("{0:X4}", rand.Next(iLimit));
@@ -202,7 +201,7 @@ namespace Updater2_SP
                             return szXmlStr;
                         }
 
-                        Encoding asciiEncoding = System.Text.Encoding.UTF8;                         //UTF8 encoding XML FORMAT
+                        Encoding utf8Encoding = System.Text.Encoding.UTF8;                         //UTF8 encoding XML FORMAT
 
 
                         Stream httpResponseStream = HttpWResponse.GetResponseStream();
@@ -229,11 +228,11 @@ namespace Updater2_SP
                                     // Remove BOM prefix ( BOM(0xEF 0xBB 0xBF) ) 
                                     //                          |239|187| 191(not exist)
                                     int len = zip_read_bytes - 3;
-                                    szXmlStr = asciiEncoding.GetString(zip_myResponseBufferBytes, 3, len);
+                                    szXmlStr = utf8Encoding.GetString(zip_myResponseBufferBytes, 3, len);
                                 }
                                 else
                                 {
-                                    szXmlStr = asciiEncoding.GetString(zip_myResponseBufferBytes, 0, zip_read_bytes);
+                                    szXmlStr = utf8Encoding.GetString(zip_myResponseBufferBytes, 0, zip_read_bytes);
                                 }
                             }
                             catch (Exception excp)
@@ -247,7 +246,7 @@ namespace Updater2_SP
                         else
                         {
                             // Otherwise, just return http message body directly
-                            szXmlStr = asciiEncoding.GetString(not_zip_myResponseBufferBytes);
+                            szXmlStr = utf8Encoding.GetString(not_zip_myResponseBufferBytes);
                         }
                     }
                     else if (HttpWResponse.Headers["ALURC"] == "1")

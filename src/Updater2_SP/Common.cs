@@ -189,13 +189,13 @@ namespace Updater2_SP
         public static bool CheckDownloadDriver()
         {
             string szPath = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Alririo\Alririo Live Updater");
-            string sDipslayStr = Path.Combine(szPath, "DownloadDriver.txt");
+            string szFilePath = Path.Combine(szPath, "DownloadDriver.txt");
 
-            if (!File.Exists(sDipslayStr))
+            if (!File.Exists(szFilePath))
             {
                 return false;
             }
-            FileStream fsSrc = new FileStream(sDipslayStr, FileMode.Open, FileAccess.Read);
+            FileStream fsSrc = new FileStream(szFilePath, FileMode.Open, FileAccess.Read);
             StreamReader srSrc = new StreamReader(fsSrc);
             string sLineStr = string.Empty;
 
@@ -216,13 +216,13 @@ namespace Updater2_SP
             alDriveList = new ArrayList();
 
             string szPath = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Alririo\Alririo Live Updater");
-            string sDipslayStr = Path.Combine(szPath, "DownloadDriver.txt");
+            string szFilePath = Path.Combine(szPath, "DownloadDriver.txt");
 
-            if (!File.Exists(sDipslayStr))
+            if (!File.Exists(szFilePath))
             {
                 return;
             }
-            FileStream fsSrc = new FileStream(sDipslayStr, FileMode.Open, FileAccess.Read);
+            FileStream fsSrc = new FileStream(szFilePath, FileMode.Open, FileAccess.Read);
             StreamReader srSrc = new StreamReader(fsSrc);
             string sLineStr = string.Empty;
             try
