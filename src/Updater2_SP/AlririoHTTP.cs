@@ -35,13 +35,13 @@ namespace Updater2_SP
 
             int iLimit = 0x0000FFFF;
             
-            string sHandCodeLow = string.Format("{0:X4}", rand.Next(iLimit));
-            string sHandCodeHigh = string.Format("{0:X4}", rand.Next(iLimit));
+            string sClientHashLow = string.Format("{0:X4}", rand.Next(iLimit));
+            string sClientHashHigh = string.Format("{0:X4}", rand.Next(iLimit));
 
-            string sHandCode = sHandCodeLow + sHandCodeHigh;
+            string sClientHash = sClientHashLow + sClientHashHigh;
 
             // SHA1(<Version>_1<ClientHash>*ALU)
-            byte[] bHashCode = Common.GetStringSHA1HashCode(_szCurrentVersion + "_1" + sHandCode + "*ALU");
+            byte[] bHashCode = Common.GetStringSHA1HashCode(_szCurrentVersion + "_1" + sClientHash + "*ALU");
             // First 10 hex digits of HashCode
             string sHashCode = String.Empty;
             for (int i = 0; i < 5; i++)
@@ -49,7 +49,7 @@ namespace Updater2_SP
                 sHashCode += string.Format("{0:X2}", bHashCode[i]);
             }
 
-            string sUserAgent = _szCurrentVersion + "_1" + sHandCode + sHashCode ;
+            string sUserAgent = _szCurrentVersion + "_1" + sClientHash + sHashCode ;
 
             return sUserAgent;
         }
